@@ -96,7 +96,7 @@ namespace Quaratia.McpServer
 			return System.Text.Encoding.UTF8.GetString( payload.Data );
 		}
 
-		private ImagePayload Get( string documentId, string route, ( string Name, string Value )[] query )
+		private ImagePayload Get( string documentId, string route, params ( string Name, string Value )[] query )
 		{
 			var instance = Resolve( documentId );
 			HttpResponseMessage response;

@@ -18,8 +18,8 @@ namespace Quaratia.McpServer.Hosting
     /// </summary>
     public class DocApiHost
     {
-        const int PORT_MIN = 34767;      // 默认 34767-34866 动态端口范围
-        const int MAX_PORT_ATTEMPTS = 100;
+        internal const int PORT_MIN = 34767;      // 默认 34767-34866 动态端口范围
+        internal const int MAX_PORT_ATTEMPTS = 100;
 
         static readonly object START_LOCK = new object();
         static DocApiHost INSTANCE;
