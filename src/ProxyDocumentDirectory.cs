@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Text.Json;
 
 using Quaratia.McpServer.Dto;
+using Quaratia.McpServer.Hosting;
 
 
 namespace Quaratia.McpServer
@@ -53,7 +54,7 @@ namespace Quaratia.McpServer
 		{
 			// 'active' always re-discovers, because the active document can change between calls
 			// and a cached flag would point at the wrong one.
-			if( documentId == "active" )
+			if( documentId == DocumentIds.ACTIVE )
 			{
 				_Cached = _Discover();
 				// If no instance is flagged active, the first one found is used, so 'active' only
@@ -128,7 +129,7 @@ namespace Quaratia.McpServer
 				string description = null;
 				// The caption header is percent-encoded so it can hold characters that a raw
 				// header value cannot. Missing or empty values leave Description null.
-				if( response.Headers.TryGetValues( "X-Ax-Image-Description", out var values ) )
+				if( response.Headers.TryGetValues( DocApiRoutes.IMAGE_DESCRIPTION_HEADER, out var values ) )
 				{
 					string value = values.FirstOrDefault();
 					if( !string.IsNullOrEmpty( value ) )
@@ -148,44 +149,44 @@ namespace Quaratia.McpServer
 
 
 		public SitemapDto GetSitemap( string documentId )
-			=> GetJson<SitemapDto>( documentId, "/docapi/sitemap" );
+			=> GetJson<SitemapDto>( documentId, DocApiRoutes.SITEMAP );
 
 		public ComponentsDto ListComponents( string documentId )
-			=> GetJson<ComponentsDto>( documentId, "/docapi/components" );
+			=> GetJson<ComponentsDto>( documentId, DocApiRoutes.COMPONENTS );
 
 		public DiagramDto GetPage( string documentId, Guid pageId, int? maxDepth, bool includeStyle )
 			=> GetDiagram( documentId, pageId, null, maxDepth, includeStyle );
 
 		public DiagramDto GetDiagram( string documentId, Guid packageId, Guid? diagramId, int? maxDepth, bool includeStyle )
-			=> GetJson<DiagramDto>( documentId, "/docapi/diagram",
+			=> GetJson<DiagramDto>( documentId, DocApiRoutes.DIAGRAM,
 				( "packageId", packageId.ToString() ),
 				( "diagramId", diagramId?.ToString() ),
 				( "maxDepth", maxDepth?.ToString() ),
 				( "includeStyle", includeStyle ? "true" : null ) );
 
 		public InteractionsDto GetInteractions( string documentId, Guid packageId, string widgetPath )
-			=> GetJson<InteractionsDto>( documentId, "/docapi/interactions",
+			=> GetJson<InteractionsDto>( documentId, DocApiRoutes.INTERACTIONS,
 				( "packageId", packageId.ToString() ),
 				( "widgetPath", widgetPath ) );
 
 		public AnnotationsDto GetAnnotations( string documentId, Guid? pageId )
-			=> GetJson<AnnotationsDto>( documentId, "/docapi/annotations",
+			=> GetJson<AnnotationsDto>( documentId, DocApiRoutes.ANNOTATIONS,
 				( "pageId", pageId?.ToString() ) );
 
 		public ImagePayload GetWidgetImage( string documentId, Guid packageId, string widgetPath, Guid? diagramId )
-			=> Get( documentId, "/docapi/widgetimage",
+			=> Get( documentId, DocApiRoutes.WIDGET_IMAGE,
 				( "packageId", packageId.ToString() ),
 				( "widgetPath", widgetPath ),
 				( "diagramId", diagramId?.ToString() ) );
 
 		public ImagePayload GetScreenshot( string documentId, Guid packageId, Guid? diagramId, IReadOnlyList<Guid> widgetIds, int maxDimension )
-			=> Get( documentId, "/docapi/screenshot",
+			=> Get( documentId, DocApiRoutes.SCREENSHOT,
 				( "packageId", packageId.ToString() ),
 				( "diagramId", diagramId?.ToString() ),
 				( "widgetIds", ( widgetIds == null || widgetIds.Count == 0 ) ? null : string.Join( ",", widgetIds ) ),
 				( "maxDimension", maxDimension.ToString() ) );
 
 		public SelectionDto GetSelection( string documentId )
-			=> GetJson<SelectionDto>( documentId, "/docapi/selection" );
+			=> GetJson<SelectionDto>( documentId, DocApiRoutes.SELECTION );
 	}
 }

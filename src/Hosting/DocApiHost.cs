@@ -89,28 +89,28 @@ namespace Quaratia.McpServer.Hosting
                 return document.DocumentId;
             }
 
-            endpoints.MapGet("/docapi/document", Handle(context =>
+            endpoints.MapGet(DocApiRoutes.DOCUMENT, Handle(context =>
                 Json(context, directory.ListDocuments().FirstOrDefault())));
-            endpoints.MapGet("/docapi/sitemap", Handle(context =>
+            endpoints.MapGet(DocApiRoutes.SITEMAP, Handle(context =>
                 Json(context, directory.GetSitemap(CurrentDocumentId()))));
-            endpoints.MapGet("/docapi/components", Handle(context =>
+            endpoints.MapGet(DocApiRoutes.COMPONENTS, Handle(context =>
                 Json(context, directory.ListComponents(CurrentDocumentId()))));
-            endpoints.MapGet("/docapi/diagram", Handle(context => Json(context, directory.GetDiagram(
+            endpoints.MapGet(DocApiRoutes.DIAGRAM, Handle(context => Json(context, directory.GetDiagram(
                 CurrentDocumentId(), QueryId(context, "packageId")
                     ?? throw new McpToolException("packageId is required."),
                 QueryId(context, "diagramId"), QueryInt(context, "maxDepth"),
                 QueryBool(context, "includeStyle")))));
-            endpoints.MapGet("/docapi/interactions", Handle(context => Json(context, directory.GetInteractions(
+            endpoints.MapGet(DocApiRoutes.INTERACTIONS, Handle(context => Json(context, directory.GetInteractions(
                 CurrentDocumentId(), QueryId(context, "packageId")
                     ?? throw new McpToolException("packageId is required."),
                 context.Request.Query["widgetPath"].FirstOrDefault()))));
-            endpoints.MapGet("/docapi/annotations", Handle(context => Json(context, directory.GetAnnotations(
+            endpoints.MapGet(DocApiRoutes.ANNOTATIONS, Handle(context => Json(context, directory.GetAnnotations(
                 CurrentDocumentId(), QueryId(context, "pageId")))));
-            endpoints.MapGet("/docapi/widgetimage", Handle(context => Image(context, directory.GetWidgetImage(
+            endpoints.MapGet(DocApiRoutes.WIDGET_IMAGE, Handle(context => Image(context, directory.GetWidgetImage(
                 CurrentDocumentId(), QueryId(context, "packageId")
                     ?? throw new McpToolException("packageId is required."),
                 context.Request.Query["widgetPath"].FirstOrDefault(), QueryId(context, "diagramId")))));
-            endpoints.MapGet("/docapi/screenshot", Handle(context =>
+            endpoints.MapGet(DocApiRoutes.SCREENSHOT, Handle(context =>
             {
                 var widgetIds = context.Request.Query["widgetIds"].FirstOrDefault();
                 var ids = string.IsNullOrEmpty(widgetIds) ? null
@@ -121,7 +121,7 @@ namespace Quaratia.McpServer.Hosting
                     QueryId(context, "diagramId"), ids,
                     QueryInt(context, "maxDimension") ?? 2048));
             }));
-            endpoints.MapGet("/docapi/selection", Handle(context =>
+            endpoints.MapGet(DocApiRoutes.SELECTION, Handle(context =>
                 Json(context, directory.GetSelection(CurrentDocumentId()))));
         }
 
@@ -158,7 +158,7 @@ namespace Quaratia.McpServer.Hosting
         {
             context.Response.ContentType = payload.MimeType;
             if (!string.IsNullOrEmpty(payload.Description))
-                context.Response.Headers["X-Ax-Image-Description"] = Uri.EscapeDataString(payload.Description);
+                context.Response.Headers[DocApiRoutes.IMAGE_DESCRIPTION_HEADER] = Uri.EscapeDataString(payload.Description);
             await context.Response.Body.WriteAsync(payload.Data);
         }
 
