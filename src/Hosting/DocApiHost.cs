@@ -176,7 +176,7 @@ namespace Quaratia.McpServer.Hosting
         static int? QueryInt(HttpContext context, string name)
         {
             var value = context.Request.Query[name].FirstOrDefault();
-            return string.IsNullOrEmpty(value) ? (int?) null : int.Parse(value);
+            return string.IsNullOrEmpty(value) ? null : int.Parse(value);
         }
 
         static bool QueryBool(HttpContext context, string name)

@@ -169,7 +169,7 @@ namespace Quaratia.McpServer.Hosting
         /// is not a loopback host. This blocks DNS rebinding: a malicious page could otherwise point
         /// a hostname at 127.0.0.1 and drive the server from the user's browser.
         /// </summary>
-        private static Task RequireLocalHost(Microsoft.AspNetCore.Http.HttpContext context, Microsoft.AspNetCore.Http.RequestDelegate next)
+        private static Task RequireLocalHost(HttpContext context, RequestDelegate next)
         {
             string host = context.Request.Host.Host;
             // Compared exactly and case-sensitively; any other Host value, including a LAN name or

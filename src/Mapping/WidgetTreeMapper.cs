@@ -57,14 +57,13 @@ namespace Quaratia.McpServer.Mapping
                     _OwnerIdToAnn[ann.OwnerId] = ann;
             }
 
-            var bounds = diagram.Bounds;
             var dto = new DiagramDto
             {
                 PackageId = _RootPackageId.ToString(),
                 DiagramId = diagramId?.ToString(),
                 Name = diagram.Name,
                 Type = diagramType,
-                Bounds = MapRect(bounds),
+                Bounds = MapRect(diagram.Bounds),
                 BackImage = MapBackImage(diagram),
                 Widgets = MapObjects(diagram.RootLayerObjects(), 0)
             };
