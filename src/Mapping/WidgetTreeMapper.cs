@@ -6,6 +6,7 @@ using Quaratia.DocumentModel.Interaction;
 using Quaratia.DocumentModel.Objects;
 using Quaratia.McpServer.Dto;
 using Quaratia.Platform.ObjectPersistanceContext;
+using Quaratia.Platform.ObjectPersistanceContext.Annotations;
 
 namespace Quaratia.McpServer.Mapping
 {
